@@ -14,7 +14,7 @@ namespace DM2WebLib
     public static class dmConf
     {
         public static string externalInstanceName;
-        internal static string CommServDBConnectionString, DBConnectionString, RestoreFolderPath, InstanceName;
+        internal static string DBConnectionString;
 
         static string SettingsFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Instances");
 
@@ -29,14 +29,10 @@ namespace DM2WebLib
 
         public static string getRestoreFolderPath(string instance) => ReadSettings(instance)["RestoreFolder"];
 
-        // Keeps the settings for the calls that follow; the fourth argument's meaning is not known here.
-        public static void SetDBInfo(string commServDBConnectionString, string dbConnectionString, string restoreFolderPath, string unknown, string instanceName)
-        {
-            CommServDBConnectionString = commServDBConnectionString;
+        // Keeps the Download Center connection string, the one setting the calls that follow read; the fourth
+        // argument's meaning is not known here.
+        public static void SetDBInfo(string commServDBConnectionString, string dbConnectionString, string restoreFolderPath, string unknown, string instanceName) =>
             DBConnectionString = dbConnectionString;
-            RestoreFolderPath = restoreFolderPath;
-            InstanceName = instanceName;
-        }
 
         // The first instance that has a settings file.
         public static string getFocus() => Path.GetFileNameWithoutExtension(Directory.GetFiles(SettingsFolder, "*.conf").OrderBy(file => file).First());
@@ -55,7 +51,7 @@ namespace DM2WebLib.Utils
         // One log file a program, "Log Files/<appName>.log" beside it, at the instance's debug level (1 when not set).
         public static void Initialize(string appName, string instance, bool unknown)
         {
-            string debugLevel = "1";
+            string debugLevel = null;
             try { dmConf.ReadSettings(instance).TryGetValue("DebugLevel", out debugLevel); }
             catch (IOException) { }
             logger = new EvDebugDM2Wrapper(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log Files", appName + ".log"), instance, int.Parse(debugLevel ?? "1"));
