@@ -145,6 +145,8 @@ namespace DownloadCenterUpgrade
                             // Each search gives up after 30 seconds, so one server that is slow to
                             // answer cannot hold up the run for long.
                             searcher.ClientTimeout = new TimeSpan(0, 0, 30);
+                            // Paged, so that more matches than the server's size limit all come back.
+                            searcher.PageSize = 1000;
                             StringBuilder stringBuilder = new StringBuilder();
                             foreach (string GUID in searchGUIDs)
                             {
@@ -162,7 +164,7 @@ namespace DownloadCenterUpgrade
                             Util.getLogger().Error("QueryActiveDirectory", "Directory server:[{0}] query:[{1}]", domain.domainName, searcher.Filter);
                             searcher.PropertiesToLoad.Add("samaccountname");
                             searcher.PropertiesToLoad.Add("objectGUID");
-                            SearchResultCollection searchResults = searcher.FindAll();
+                            using SearchResultCollection searchResults = searcher.FindAll();
                             if (searchResults != null &&
                                 searchResults.Count > 0)
                             {

@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using System.DirectoryServices;
 using System.Linq;
 using Novell.Directory.Ldap;
+using Novell.Directory.Ldap.Asn1;
 
 namespace DM2WebLib.Security
 {
@@ -74,7 +75,7 @@ namespace System.DirectoryServices
 
     public class DirectorySearcher : IDisposable
     {
-        const string OctetStringSyntax = "1.3.6.1.4.1.1466.115.121.1.40";
+        const string OctetStringSyntax = "1.3.6.1.4.1.1466.115.121.1.40", PagedResultsOid = "1.2.840.113556.1.4.319";
         readonly DirectoryEntry searchRoot;
 
         public DirectorySearcher(DirectoryEntry searchRoot) => this.searchRoot = searchRoot;
@@ -85,23 +86,38 @@ namespace System.DirectoryServices
 
         public StringCollection PropertiesToLoad { get; } = new StringCollection();
 
+        // 0: one search, cut at the server's size limit; else pages of this many entries (RFC 2696), all of them.
+        public int PageSize { get; set; }
+
         // Searches the subtree below the search root.
         public SearchResultCollection FindAll()
         {
             LdapConnection connection = searchRoot.Connection;
             LdapSchema schema = connection.FetchSchema(connection.GetSchemaDN());
-            LdapSearchResults entries = connection.Search(searchRoot.DistinguishedName, LdapConnection.SCOPE_SUB, Filter, PropertiesToLoad.Cast<string>().ToArray(), false,
-                new LdapSearchConstraints { TimeLimit = (int)ClientTimeout.TotalMilliseconds });
+            var constraints = new LdapSearchConstraints { TimeLimit = (int)ClientTimeout.TotalMilliseconds, MaxResults = 0 };
             var results = new SearchResultCollection();
-            while (entries.hasMore())
+            var cookie = new sbyte[0];
+            do
             {
-                LdapEntry entry = entries.next();
-                var properties = new PropertyCollection();
-                foreach (LdapAttribute attribute in entry.getAttributeSet())
-                    properties.Values[attribute.Name] = schema.getAttributeSchema(attribute.Name)?.SyntaxString == OctetStringSyntax
-                        ? (object)(byte[])(Array)attribute.ByteValue : attribute.StringValue;
-                results.Results.Add(new SearchResult(new DirectoryEntry(connection, entry.DN, properties)));
+                if (PageSize > 0)
+                    constraints.setControls(new LdapControl(PagedResultsOid, true,
+                        new Asn1Sequence(new Asn1Object[] { new Asn1Integer(PageSize), new Asn1OctetString(cookie) }, 2).getEncoding(new LBEREncoder())));
+                LdapSearchResults entries = connection.Search(searchRoot.DistinguishedName, LdapConnection.SCOPE_SUB, Filter, PropertiesToLoad.Cast<string>().ToArray(), false, constraints);
+                while (entries.hasMore())
+                {
+                    LdapEntry entry = entries.next();
+                    var properties = new PropertyCollection();
+                    foreach (LdapAttribute attribute in entry.getAttributeSet())
+                        properties.Values[attribute.Name] = schema.getAttributeSchema(attribute.Name)?.SyntaxString == OctetStringSyntax
+                            ? (object)(byte[])(Array)attribute.ByteValue : attribute.StringValue;
+                    results.Results.Add(new SearchResult(new DirectoryEntry(connection, entry.DN, properties)));
+                }
+                LdapControl pagedResults = entries.ResponseControls?.FirstOrDefault(control => control.ID == PagedResultsOid);
+                // The server's answer: the size estimate, then the cookie for the next page, empty after the last.
+                cookie = pagedResults == null ? new sbyte[0]
+                    : ((Asn1OctetString)((Asn1Sequence)new LBERDecoder().decode(pagedResults.getValue())).get_Renamed(1)).byteValue();
             }
+            while (cookie.Length > 0);
             return results;
         }
 
@@ -117,12 +133,15 @@ namespace System.DirectoryServices
         public DirectoryEntry GetDirectoryEntry() => entry;
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         internal readonly List<SearchResult> Results = new List<SearchResult>();
 
         public int Count => Results.Count;
 
         public IEnumerator GetEnumerator() => Results.GetEnumerator();
+
+        // Holds no handles here: the results are read whole.
+        public void Dispose() { }
     }
 }
