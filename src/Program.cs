@@ -122,9 +122,9 @@ namespace DownloadCenterUpgrade
         }
 
         /// <summary>
-        /// Contact the sepecified Active Directory server and query info for all the GUIDs specified.
+        /// Contact the specified Active Directory server and query info for all the GUIDs specified.
         /// </summary>
-        /// <param name="Domain">contains the info  about the specific domain to be queried</param>
+        /// <param name="domain">contains the info about the specific domain to be queried</param>
         /// <param name="searchGUIDs"></param>
         /// <returns>result as a data table.</returns>
         static DataTable QueryActiveDirectory(DomainInfo domain, List<string> searchGUIDs)
